@@ -62,6 +62,12 @@ public class ThreadedJob
         }
     }
 
+    // Logs from the worker thread, as MonoBehaviour.print does on the main thread.
+    protected static void print(object message)
+    {
+        UnityEngine.Debug.Log(message);
+    }
+
     //These function are called by the deriving job-types to perform the work and to do any cleanup
 
     //I made these functions virtual, so we are able to make our own job classes that overrides these functions.

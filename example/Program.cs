@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+
+/// <summary>
+/// The host program: starts the scene on the data folder, turns typed commands into input, runs
+/// the frame loop and prints what the screen shows after each command.
+/// </summary>
+public class Program
+{
+    public const float FrameTime = 1f / 60f;
+
+    public readonly ExampleScene scene;
+    readonly Dictionary<UILabel, string> shownLabels = new Dictionary<UILabel, string>();
+
+    public Program(ExampleScene scene)
+    {
+        this.scene = scene;
+    }
+
+    public static int Main(string[] args)
+    {
+        if (args.Length < 1)
+        {
+            Console.Error.WriteLine("usage: Example DATA   (DATA: the player's data folder; videos/ sits beside it)");
+            return 2;
+        }
+        Program host = new Program(ExampleScene.Build(args[0]));
+        host.scene.Start();
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line == "quit") break;
+            if (line.Length == 0) continue;
+            Console.Write(host.Run(line));
+            Console.Out.Flush();
+        }
+        host.Quit();
+        return 0;
+    }
+
+    /// <summary>Carries out one typed command and returns the screen print.</summary>
+    public string Run(string command)
+    {
+        string[] words = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        switch (words[0])
+        {
+            case "frames":
+                Frames(int.Parse(words[1]));
+                break;
+            case "key":
+                Input.SetKey(Key(words[1]), true);
+                Frames(1);
+                Input.SetKey(Key(words[1]), false);
+                break;
+            case "hold":
+                Input.SetKey(Key(words[1]), true);
+                break;
+            case "release":
+                Input.SetKey(Key(words[1]), false);
+                break;
+            case "axis":
+                Input.SetAxis(string.Join(" ", words, 1, words.Length - 2), Number(words[words.Length - 1]));
+                break;
+            case "mouse":
+                Input.mousePosition = new Vector3(Number(words[1]), Number(words[2]), 0f);
+                break;
+            case "click":
+                GameObject target = GameObject.Find(words[1]);
+                if (target) target.SendMessage("OnClick");
+                else Console.Error.WriteLine("no UI object " + words[1]);
+                Frames(1);
+                break;
+            case "slider":
+                scene.slider.isThumbDown = true;
+                Input.SetKey(KeyCode.Mouse0, true);
+                scene.slider.sliderValue = Number(words[1]);
+                Frames(1);
+                Input.SetKey(KeyCode.Mouse0, false);
+                scene.slider.isThumbDown = false;
+                break;
+            default:
+                Console.Error.WriteLine("unknown command: " + command);
+                break;
+        }
+        return Screen();
+    }
+
+    static KeyCode Key(string name) { return (KeyCode)Enum.Parse(typeof(KeyCode), name, true); }
+
+    static float Number(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
+
+    /// <summary>Runs frames of 1/60 s, paced in real time.</summary>
+    public void Frames(int count)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        for (int i = 1; i <= count; i++)
+        {
+            UnityEngine.Player.Frame(FrameTime);
+            int wait = (int)(i * FrameTime * 1000 - clock.ElapsedMilliseconds);
+            if (wait > 0) Thread.Sleep(wait);
+        }
+    }
+
+    /// <summary>The playhead, the frame on screen with its centre pixel, play state, slider, and the labels changed since the last print.</summary>
+    public string Screen()
+    {
+        StringBuilder s = new StringBuilder();
+        Texture2D frame = scene.colorPlayer.currentFrame;
+        Color c = frame.GetPixel(frame.width / 2, frame.height / 2);
+        s.AppendFormat(CultureInfo.InvariantCulture, "frame {0} shown {1} pixel {2},{3},{4} {5} slider {6:0.000}\n",
+            scene.main.currentFrameIndex, scene.loader.currentTextureIndex,
+            Mathf.RoundToInt(c.r * 255), Mathf.RoundToInt(c.g * 255), Mathf.RoundToInt(c.b * 255),
+            scene.main.isPlaying ? "playing" : "paused", scene.slider.sliderValue);
+        foreach (UILabel label in scene.labels)
+        {
+            string state = label.enabled && label.gameObject.activeInHierarchy ? ": " + label.text.Replace("\n", "\\n") : " hidden";
+            string before;
+            if (!shownLabels.TryGetValue(label, out before)) before = " hidden";
+            if (state != before) s.Append("label ").Append(label.name).Append(state).Append('\n');
+            shownLabels[label] = state;
+        }
+        return s.ToString();
+    }
+
+    /// <summary>The application quits: OnApplicationQuit (the loader thread ends), then the process exits.</summary>
+    public void Quit()
+    {
+        UnityEngine.Player.Quit();
+        Console.Out.Flush();
+        Environment.Exit(0);
+    }
+}

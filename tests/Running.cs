@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The scene, time and input are the engine's single global state, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A started example scene, quit (loader thread ended) when the test ends.</summary>
+public sealed class Running : IDisposable
+{
+    public readonly Program host;
+    public ExampleScene scene { get { return host.scene; } }
+
+    public Running(string dataPath, Action<ExampleScene> inspector = null)
+    {
+        ExampleScene s = ExampleScene.Build(dataPath);
+        if (inspector != null) inspector(s);
+        host = new Program(s);
+        s.Start();
+    }
+
+    /// <summary>Frames of 1/60 s, not paced: for game time that the loader thread need not follow.</summary>
+    public void Fast(int frames)
+    {
+        for (int i = 0; i < frames; i++) UnityEngine.Player.Frame(Program.FrameTime);
+    }
+
+    public void Dispose()
+    {
+        UnityEngine.Player.Quit();
+    }
+
+    /// <summary>Runs the example program on standard input, as a user does, and returns its output.</summary>
+    public static string Process(string dataPath, string input, int timeoutMs = 30000)
+    {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe");
+        ProcessStartInfo info = new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Unix ? "mono" : exe)
+        {
+            Arguments = (Environment.OSVersion.Platform == PlatformID.Unix ? "\"" + exe + "\" " : "") + "\"" + dataPath + "\"",
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
+        {
+            p.ErrorDataReceived += (o, e) => { };
+            p.BeginErrorReadLine();
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(timeoutMs), "the program did not end");
+            return output;
+        }
+    }
+}
