@@ -117,6 +117,12 @@ public class Program
             scene.main.currentFrameIndex, scene.loader.currentTextureIndex,
             Mathf.RoundToInt(c.r * 255), Mathf.RoundToInt(c.g * 255), Mathf.RoundToInt(c.b * 255),
             scene.main.isPlaying ? "playing" : "paused", scene.slider.sliderValue);
+        Vector3 p = scene.cameraRig.position, e = scene.cameraRig.eulerAngles;
+        GameObject pointer = GameObject.Find(scene.cursor.cursorPrefab.name + "(Clone)");
+        Vector3 q = pointer ? pointer.transform.position : Vector3.zero;
+        s.AppendFormat(CultureInfo.InvariantCulture, "camera {0:0.00},{1:0.00},{2:0.00} yaw {3:0.0} pitch {4:0.0}\ncursor {5:0.00},{6:0.00},{7:0.00} {8}\n",
+            p.x, p.y, p.z, e.y, 180f - Mathf.Repeat(e.x + 180f, 360f), q.x, q.y, q.z,
+            pointer && pointer.GetComponentInChildren<MeshRenderer>().enabled ? "shown" : "hidden");
         foreach (UILabel label in scene.labels)
         {
             string state = label.enabled && label.gameObject.activeInHierarchy ? ": " + label.text.Replace("\n", "\\n") : " hidden";
