@@ -117,6 +117,8 @@ public class Program
             scene.main.currentFrameIndex, scene.loader.currentTextureIndex,
             Mathf.RoundToInt(c.r * 255), Mathf.RoundToInt(c.g * 255), Mathf.RoundToInt(c.b * 255),
             scene.main.isPlaying ? "playing" : "paused", scene.slider.sliderValue);
+        if (scene.audio)
+            s.AppendFormat(CultureInfo.InvariantCulture, "audio {0:0.000} {1} volume {2:0.00}\n", scene.audio.time, scene.audio.isPlaying ? "playing" : "stopped", scene.audio.volume);
         foreach (UILabel label in scene.labels)
         {
             string state = label.enabled && label.gameObject.activeInHierarchy ? ": " + label.text.Replace("\n", "\\n") : " hidden";

@@ -300,6 +300,7 @@ public class MainAnimationController : MonoBehaviour {
 	void OnSliderChange(float val) {	//val = 0...1
 		if(isSliderDragged()) {
 			sliderValue = val;
+			sliderLastChanged = 0;
 		}
 		changingSlider = true;
 	}
