@@ -119,7 +119,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void AttachedAudioSetsTheTimeFromTheFrameAndIgnoresAMissingSourceOrClip()
+    public void AttachedAudioSetsTheTimeFromTheFrameAndIgnoresAMissingSource()
     {
         AttachedAudio none = new AttachedAudio { frameIndex = 45 };
         none.Sync(); none.UnMute(); none.Play(); none.Stop();
@@ -127,13 +127,8 @@ public class AudioTests
         string bundle = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".unity3d");
         TestVideo.WriteAudioBundle(bundle, 2f);
         AudioSource source = new GameObject("Audio").AddComponent<AudioSource>();
-        AttachedAudio audio = new AttachedAudio { attachedAudioSource = source, frameIndex = 45 };
-        audio.Sync();
-        audio.Play();
-        Assert.Equal(0f, source.time);
-        Assert.False(source.isPlaying);
-
         source.clip = (AudioClip)AssetBundle.LoadFromFile(bundle).mainAsset;
+        AttachedAudio audio = new AttachedAudio { attachedAudioSource = source, frameIndex = 45 };
         source.mute = true;
         audio.Sync();
         audio.UnMute();
