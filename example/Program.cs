@@ -123,6 +123,8 @@ public class Program
         s.AppendFormat(CultureInfo.InvariantCulture, "camera {0:0.00},{1:0.00},{2:0.00} yaw {3:0.0} pitch {4:0.0}\ncursor {5:0.00},{6:0.00},{7:0.00} {8}\n",
             p.x, p.y, p.z, e.y, 180f - Mathf.Repeat(e.x + 180f, 360f), q.x, q.y, q.z,
             pointer && pointer.GetComponentInChildren<MeshRenderer>().enabled ? "shown" : "hidden");
+        if (scene.audio)
+            s.AppendFormat(CultureInfo.InvariantCulture, "audio {0:0.000} {1} volume {2:0.00}\n", scene.audio.time, scene.audio.isPlaying ? "playing" : "stopped", scene.audio.volume);
         foreach (UILabel label in scene.labels)
         {
             string state = label.enabled && label.gameObject.activeInHierarchy ? ": " + label.text.Replace("\n", "\\n") : " hidden";
