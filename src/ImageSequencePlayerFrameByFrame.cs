@@ -622,7 +622,8 @@ public class ImageSequencePlayerFrameByFrame : MonoBehaviour {
 			bundleName = (isDepthFrame ? "dep" : "rgb") + requestedBundle + ".unity3d";
 			// The old bundle is unloaded before the next one loads, so only one bundle is held at
 			// a time.
-			bundle.Unload(true);
+			if (bundle)
+				bundle.Unload(true);
 			bundle = AssetBundle.LoadFromFile(bundlePath + bundleName);
 		}
 		

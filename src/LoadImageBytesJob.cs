@@ -154,7 +154,7 @@ public class LoadImageBytesJob : ThreadedJob {
 		}
 		
 		depthBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
-		depthBmpData = depthBitmap.LockBits( new Rectangle(0, 0, depthBitmap.Width, depthBitmap.Height), ImageLockMode.WriteOnly, depthBitmap.PixelFormat);
+		depthBmpData = depthBitmap.LockBits( new Rectangle(0, 0, depthBitmap.Width, depthBitmap.Height), ImageLockMode.ReadOnly, depthBitmap.PixelFormat);
 		// Copy length is the buffer length, not the bitmap stride times height, so the decoded
 		// image must be at least as large as the buffer.
 		Marshal.Copy(depthBmpData.Scan0, depthImageBytes, 0, depthImageBytes.Length);
@@ -182,7 +182,7 @@ public class LoadImageBytesJob : ThreadedJob {
 		}
 		
 		colorBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
-		colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.WriteOnly, colorBitmap.PixelFormat);
+		colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.ReadOnly, colorBitmap.PixelFormat);
 		Marshal.Copy(colorBmpData.Scan0, colorImageBytes, 0, colorImageBytes.Length);
 		
 		colorBmpData = null;

@@ -138,7 +138,7 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 				}
 				
 				depthBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
-				depthBmpData = depthBitmap.LockBits( new Rectangle(0, 0, depthBitmap.Width, depthBitmap.Height), ImageLockMode.WriteOnly, depthBitmap.PixelFormat);
+				depthBmpData = depthBitmap.LockBits( new Rectangle(0, 0, depthBitmap.Width, depthBitmap.Height), ImageLockMode.ReadOnly, depthBitmap.PixelFormat);
 				Marshal.Copy(depthBmpData.Scan0, depthImageBytes, 0, depthImageBytes.Length);
 				
 				depthBmpData = null;
@@ -194,7 +194,7 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 				}
 				
 				colorBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
-				colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.WriteOnly, colorBitmap.PixelFormat);
+				colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.ReadOnly, colorBitmap.PixelFormat);
 				Marshal.Copy(colorBmpData.Scan0, colorImageBytes, 0, colorImageBytes.Length);
 				
 				colorBmpData = null;

@@ -24,8 +24,11 @@ public class TarExplorer {
             int count = 0;
             while ((tarEntry = tarIn.GetNextEntry()) != null)
             {
-                if (tarEntry.IsDirectory)
+                // A directory entry is a header with no data.
+                if (tarEntry.IsDirectory) {
+                    currentPosition += 512;
                     continue;
+                }
 
                 // Entries past fileCount are still counted but not recorded.
                 if (count<fileCount){

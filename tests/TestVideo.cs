@@ -42,14 +42,14 @@ public static class TestVideo
         return data;
     }
 
-    static Bitmap Solid(Color c)
+    public static Bitmap Solid(Color c)
     {
         Bitmap b = new Bitmap(640, 480, PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(b)) g.Clear(c);
         return b;
     }
 
-    static byte[] Encode(Bitmap b, ImageFormat format)
+    public static byte[] Encode(Bitmap b, ImageFormat format)
     {
         using (b)
         using (MemoryStream m = new MemoryStream())
