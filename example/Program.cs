@@ -107,7 +107,7 @@ public class Program
         }
     }
 
-    /// <summary>The playhead, the frame on screen with its centre pixel, play state, slider, and the labels changed since the last print.</summary>
+    /// <summary>The playhead, the frame on screen with its centre pixel, play state, slider, the play/pause sprites and control panel, and the labels changed since the last print.</summary>
     public string Screen()
     {
         StringBuilder s = new StringBuilder();
@@ -117,6 +117,8 @@ public class Program
             scene.main.currentFrameIndex, scene.loader.currentTextureIndex,
             Mathf.RoundToInt(c.r * 255), Mathf.RoundToInt(c.g * 255), Mathf.RoundToInt(c.b * 255),
             scene.main.isPlaying ? "playing" : "paused", scene.slider.sliderValue);
+        s.Append("sprites").Append(scene.playPause.playSprite.enabled ? " play" : "").Append(scene.playPause.pauseSprite.enabled ? " pause" : "")
+            .Append(scene.slider.transform.parent.gameObject.activeSelf ? " panel shown\n" : " panel hidden\n");
         foreach (UILabel label in scene.labels)
         {
             string state = label.enabled && label.gameObject.activeInHierarchy ? ": " + label.text.Replace("\n", "\\n") : " hidden";
