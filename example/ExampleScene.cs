@@ -33,9 +33,13 @@ public class ExampleScene
     public Material blurMaterial;
     public readonly List<UILabel> labels = new List<UILabel>();
 
-    public static ExampleScene Build(string dataPath)
+    /// <summary>hmd: the headset's model number when one is present (the VR runtime with it), else null.</summary>
+    public static ExampleScene Build(string dataPath, string hmd = null)
     {
         Player.Reset();
+        UnityEngine.VR.VRDevice.isPresent = UnityEngine.VR.VRSettings.enabled = hmd != null;
+        UnityEngine.VR.VRSettings.showDeviceView = true;
+        SteamVR.Reset(hmd);
         Application.dataPath = Path.GetFullPath(dataPath).TrimEnd('/', '\\');
         LayerMask.layerNames[NguiLayer] = "NGUI";
         LayerMask.layerNames[PropShadowLayer] = "PropShadow";
@@ -99,9 +103,10 @@ public class ExampleScene
         GameObject eye = Node("Eye", cameraRig);
         GameObject ear = Node("Ear", cameraRig);
 
-        // VR controllers, each with a tracked object.
-        leftController = Controller("Controller (left)");
-        rightController = Controller("Controller (right)");
+        // VR controllers, each with a tracked object, shown while connected.
+        Texture2D body = new Texture2D(2, 2) { name = "ControllerBody" };
+        leftController = Controller("Controller (left)", body);
+        rightController = Controller("Controller (right)", body);
 
         // Hologram meshes.
         MeshRenderer mainMeshRenderer = MeshObject("MainMesh", null, oniMaterial);
@@ -115,6 +120,8 @@ public class ExampleScene
         Node("OVRCameraBlur", null).AddComponent<Camera>();
         GameObject oculusCameras = Node("OculusCameras", null);
         GameObject leapCamera = Node("LeapCamera", null);
+        Camera leftLeapEye = Node("LeftLeapEye", leapCamera.transform).AddComponent<Camera>();
+        Camera rightLeapEye = Node("RightLeapEye", leapCamera.transform).AddComponent<Camera>();
         GameObject mainDisplayHelp = Node("MainDisplayHelp", null);
         mainDisplayHelp.SetActive(false);
 
@@ -207,6 +214,8 @@ public class ExampleScene
         main.firstPersonController = cameraRig;
         main.leftHandMesh = leftHand;
         main.rightHandMesh = rightHand;
+        main.leftLeapCamera = leftLeapEye;
+        main.rightLeapCamera = rightLeapEye;
         leftController.mainScript = rightController.mainScript = main;
     }
 
@@ -221,10 +230,26 @@ public class ExampleScene
         return p;
     }
 
-    static OpenVrController Controller(string name)
+    /// <summary>A controller (inactive until it connects) with its render model and the button texts and quadrant icons it shows.</summary>
+    static OpenVrController Controller(string name, Texture2D body)
     {
         GameObject go = Node(name, null);
+        go.SetActive(false);
         go.AddComponent<SteamVR_TrackedObject>();
-        return go.AddComponent<OpenVrController>();
+        OpenVrController c = go.AddComponent<OpenVrController>();
+        c.bodyTexture = body;
+        GameObject model = Node("Model", go.transform);
+        model.AddComponent<SteamVR_RenderModel>();
+        MeshObject("body", model.transform, new Material(Shader.Find("Standard")));
+        Material icon = new Material(Shader.Find("Unlit/Transparent"));
+        foreach (string[] t in new[] { new[] { "MenuButton", "Move" }, new[] { "GripButton", "Rotate" }, new[] { "GripButton2", "Rotate" }, new[] { "ShowHideTimelineQuadrant", "Hide" },
+            new[] { "PlayPauseQuadrant", "", "PlayQuad", "PauseQuad" }, new[] { "ForwardQuadrant", "", "ForwardQuad1", "ForwardQuad2", "ForwardQuad3" }, new[] { "RewindQuadrant", "", "RewindQuad1", "RewindQuad2", "RewindQuad3" } })
+        {
+            TextMesh text = Node(t[0], go.transform).AddComponent<TextMesh>();
+            text.text = t[1];
+            if (t.Length == 2) text.transform.localScale = 0.001f * Vector3.one;
+            for (int i = 2; i < t.Length; i++) MeshObject(t[i], text.transform, icon);
+        }
+        return c;
     }
 }

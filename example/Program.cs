@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using UnityEngine;
+using Valve.VR;
 
 /// <summary>
 /// The host program: starts the scene on the data folder, turns typed commands into input, runs
@@ -16,6 +17,7 @@ public class Program
 
     public readonly ExampleScene scene;
     readonly Dictionary<UILabel, string> shownLabels = new Dictionary<UILabel, string>();
+    readonly Dictionary<string, string> shownVr = new Dictionary<string, string>();
 
     public Program(ExampleScene scene)
     {
@@ -26,10 +28,11 @@ public class Program
     {
         if (args.Length < 1)
         {
-            Console.Error.WriteLine("usage: Example DATA   (DATA: the player's data folder; videos/ sits beside it)");
+            Console.Error.WriteLine("usage: Example DATA [--hmd MODEL]   (DATA: the player's data folder; videos/ sits beside it; MODEL: a headset's model number)");
             return 2;
         }
-        Program host = new Program(ExampleScene.Build(args[0]));
+        int hmd = Array.IndexOf(args, "--hmd");
+        Program host = new Program(ExampleScene.Build(args[0], hmd > 0 && hmd + 1 < args.Length ? args[hmd + 1] : null));
         host.scene.Start();
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -84,11 +87,41 @@ public class Program
                 Input.SetKey(KeyCode.Mouse0, false);
                 scene.slider.isThumbDown = false;
                 break;
+            case "vr":
+                Vr(words[1] == "left" ? scene.leftController : scene.rightController, words[1] == "left" ? 1 : 2, words);
+                break;
+            case "leap":
+                scene.leap.GetLeapController().SetConnected(words[1] == "on");
+                break;
             default:
                 Console.Error.WriteLine("unknown command: " + command);
                 break;
         }
         return Screen();
+    }
+
+    /// <summary>A controller's device (index 1 left, 2 right) connects, moves or is pressed, as SteamVR reports it.</summary>
+    static void Vr(OpenVrController controller, int index, string[] w)
+    {
+        SteamVR_Controller.Device device = SteamVR_Controller.Input(index);
+        SteamVR_TrackedObject tracked = controller.GetComponent<SteamVR_TrackedObject>();
+        EVRButtonId button = w.Length < 4 ? 0 : w[3] == "pad" ? EVRButtonId.k_EButton_Axis0 : w[3] == "grip" ? EVRButtonId.k_EButton_Grip : EVRButtonId.k_EButton_ApplicationMenu;
+        switch (w[2])
+        {
+            case "connect":
+            case "disconnect":
+                tracked.index = (SteamVR_TrackedObject.EIndex)index;
+                tracked.isValid = device.connected = device.hasTracking = w[2] == "connect";
+                controller.gameObject.SetActive(device.connected);
+                break;
+            case "pad": device.SetAxis(EVRButtonId.k_EButton_Axis0, w[3] == "off" ? Vector2.zero : new Vector2(Number(w[3]), Number(w[4]))); break;
+            case "press": device.SetPress(button, true); break;
+            case "release": device.SetPress(button, false); break;
+            case "trigger": device.SetAxis(EVRButtonId.k_EButton_Axis1, new Vector2(Number(w[3]), 0f)); break;
+            case "at": controller.transform.localPosition = new Vector3(Number(w[3]), Number(w[4]), Number(w[5])); break;
+            case "turn": controller.transform.localEulerAngles = new Vector3(Number(w[3]), Number(w[4]), Number(w[5])); break;
+            case "model": controller.transform.Find("Model").GetComponent<SteamVR_RenderModel>().ModelLoaded(w[3]); break;
+        }
     }
 
     static KeyCode Key(string name) { return (KeyCode)Enum.Parse(typeof(KeyCode), name, true); }
@@ -125,7 +158,34 @@ public class Program
             if (state != before) s.Append("label ").Append(label.name).Append(state).Append('\n');
             shownLabels[label] = state;
         }
+        // VR: device view and rig pose, controller texts and icons when changed; with a headset each controller's
+        // strongest pulse since the last print and vibration, and the Interactive Skin intensities while it is on.
+        Vector3 p = scene.cameraRig.position, e = scene.cameraRig.eulerAngles;
+        Changed(s, "view", string.Format(CultureInfo.InvariantCulture, "view {0} rig {1:0.00},{2:0.00},{3:0.00} turn {4},{5},{6}", UnityEngine.VR.VRSettings.showDeviceView ? "on" : "off",
+            p.x, p.y, p.z, Math.Round(e.x) % 360, Math.Round(e.y) % 360, Math.Round(e.z) % 360));
+        foreach (OpenVrController vive in new[] { scene.leftController, scene.rightController })
+        {
+            string side = vive == scene.leftController ? "left" : "right";
+            foreach (TextMesh t in vive.GetComponentsInChildren<TextMesh>())
+                Changed(s, side + t.name, string.Format(CultureInfo.InvariantCulture, "text {0} {1} \"{2}\" {3:0.00},{4:0.00},{5:0.00} scale {6:0.####}", side, t.name, t.text.Replace("\n", "\\n"), t.color.r, t.color.g, t.color.b, t.transform.localScale.x));
+            foreach (MeshRenderer r in vive.GetComponentsInChildren<MeshRenderer>())
+                if (r.name.Contains("Quad"))
+                    Changed(s, side + r.name, string.Format(CultureInfo.InvariantCulture, "icon {0} {1} {2:0.00},{3:0.00},{4:0.00} scale {5:0.##} {6}", side, r.name, r.sharedMaterial.color.r, r.sharedMaterial.color.g, r.sharedMaterial.color.b, r.transform.parent.localScale.x, r.enabled ? "on" : "off"));
+            if (!UnityEngine.VR.VRDevice.isPresent || !vive.gameObject.activeSelf) continue;
+            SteamVR_Controller.Device d = SteamVR_Controller.Input(side == "left" ? 1 : 2);
+            s.AppendFormat(CultureInfo.InvariantCulture, "{0} pulse {1} vibration {2:0.000}\n", side, d.strongestPulse, vive.vibrationStrength);
+            d.strongestPulse = 0;
+        }
+        float[] m = scene.oniMaterial.GetFloatArray("_objectMomentums");
+        if (scene.oniMaterial.GetInt("_distortionEnabled") == 1) s.AppendFormat(CultureInfo.InvariantCulture, "skin {0:0.000} {1:0.000} {2:0.000} {3:0.000}\n", m[0], m[9], m[18], m[27]);
         return s.ToString();
+    }
+
+    void Changed(StringBuilder s, string key, string state)
+    {
+        string before;
+        if (!shownVr.TryGetValue(key, out before) || before != state) s.Append(state).Append('\n');
+        shownVr[key] = state;
     }
 
     /// <summary>The application quits: OnApplicationQuit (the loader thread ends), then the process exits.</summary>

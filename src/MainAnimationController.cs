@@ -181,6 +181,7 @@ public class MainAnimationController : MonoBehaviour {
 			}
 			oculusPresent = true;
 			StartCoroutine (LeapMotionAndVrControllersAnnouncement ());
+			StartCoroutine (InitOculusBlurCamera ());
 
 		}
 
@@ -465,7 +466,7 @@ public class MainAnimationController : MonoBehaviour {
 		}
 
 		// Press the H key to cycle the hand color
-		if(Input.GetKeyDown(KeyCode.H) && disabler) {
+		if((Input.GetKeyDown(KeyCode.H) || vrWrapper.ChangeLeapHandColor()) && disabler) {
 			handColorID = (handColorID + 1) % 3;
 			if (handMaterials [handColorID]) {
 				if (leftHandMesh) {

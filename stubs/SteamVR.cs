@@ -33,6 +33,15 @@ public class SteamVR
     public static bool runtimeInstalled;
     public static SteamVR instance { get; set; }
     public string hmd_ModelNumber { get; set; }
+
+    /// <summary>Host: a new scene's devices: with a headset MODEL the runtime and headset, no controllers or listeners.</summary>
+    public static void Reset(string model)
+    {
+        runtimeInstalled = model != null;
+        instance = model != null ? new SteamVR { hmd_ModelNumber = model } : null;
+        SteamVR_Controller.devices.Clear();
+        SteamVR_Utils.Event.listeners.Clear();
+    }
 }
 
 public class SteamVR_TrackedObject : MonoBehaviour
@@ -44,7 +53,7 @@ public class SteamVR_TrackedObject : MonoBehaviour
 
 public class SteamVR_Controller
 {
-    static readonly Dictionary<int, Device> devices = new Dictionary<int, Device>();
+    internal static readonly Dictionary<int, Device> devices = new Dictionary<int, Device>();
 
     public static Device Input(int deviceIndex)
     {
@@ -88,7 +97,7 @@ public static class SteamVR_Utils
     public class Event
     {
         public delegate void Handler(params object[] args);
-        static readonly Dictionary<string, Handler> listeners = new Dictionary<string, Handler>();
+        internal static readonly Dictionary<string, Handler> listeners = new Dictionary<string, Handler>();
 
         public static void Listen(string message, Handler action)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -14,9 +15,14 @@ public sealed class Running : IDisposable
     public readonly Program host;
     public ExampleScene scene { get { return host.scene; } }
 
-    public Running(string dataPath, Action<ExampleScene> inspector = null)
+    /// <summary>hmd: a headset's model number, as the program's --hmd gives it.</summary>
+    public Running(string dataPath, Action<ExampleScene> inspector = null, string hmd = null)
     {
-        ExampleScene s = ExampleScene.Build(dataPath);
+        // The scripts keep device probe results in statics for the process's life: a new scene starts without them.
+        foreach (FieldInfo f in typeof(VrWrapper).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            f.SetValue(null, f.FieldType == typeof(int) ? (object)0 : false);
+        OculusDisabler.leapIsPresent = false;
+        ExampleScene s = ExampleScene.Build(dataPath, hmd);
         if (inspector != null) inspector(s);
         host = new Program(s);
         s.Start();
@@ -34,12 +40,12 @@ public sealed class Running : IDisposable
     }
 
     /// <summary>Runs the example program on standard input, as a user does, and returns its output.</summary>
-    public static string Process(string dataPath, string input, int timeoutMs = 30000)
+    public static string Process(string dataPath, string input, int timeoutMs = 30000, string args = "")
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe");
         ProcessStartInfo info = new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Unix ? "mono" : exe)
         {
-            Arguments = (Environment.OSVersion.Platform == PlatformID.Unix ? "\"" + exe + "\" " : "") + "\"" + dataPath + "\"",
+            Arguments = (Environment.OSVersion.Platform == PlatformID.Unix ? "\"" + exe + "\" " : "") + "\"" + dataPath + "\" " + args,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
