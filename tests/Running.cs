@@ -43,9 +43,9 @@ public sealed class Running : IDisposable
     public static string Process(string dataPath, string input, int timeoutMs = 30000, string args = "")
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe");
-        ProcessStartInfo info = new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Unix ? "mono" : exe)
+        ProcessStartInfo info = new ProcessStartInfo("mono")
         {
-            Arguments = (Environment.OSVersion.Platform == PlatformID.Unix ? "\"" + exe + "\" " : "") + "\"" + dataPath + "\" " + args,
+            Arguments = "\"" + exe + "\" \"" + dataPath + "\" " + args,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -45,15 +45,12 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         public static Vector3 mousePosition { get; set; }
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return pressed.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return released.Contains(key); }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
 
         public static float GetAxis(string axisName)
         {
@@ -63,11 +60,11 @@ namespace UnityEngine
         }
         public static float GetAxisRaw(string axisName) { return GetAxis(axisName); }
 
-        /// <summary>Host: a key or mouse button goes down or up (GetKeyDown/GetKeyUp hold for this frame).</summary>
+        /// <summary>Host: a key or mouse button goes down or up (GetKeyDown holds for this frame).</summary>
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && held.Add(key)) pressed.Add(key);
-            if (!down && held.Remove(key)) released.Add(key);
+            if (!down) held.Remove(key);
         }
 
         /// <summary>Host: defines an input axis (the engine's input settings) or sets its value.</summary>
@@ -76,7 +73,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             pressed.Clear();
-            released.Clear();
         }
 
         internal static void Reset()
@@ -119,7 +115,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Application.Log("" + message, "", LogType.Log); }
-        public static void LogWarning(object message) { Application.Log("" + message, "", LogType.Warning); }
         public static void LogError(object message) { Application.Log("" + message, "", LogType.Error); }
         public static void LogException(Exception e) { Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception); }
     }

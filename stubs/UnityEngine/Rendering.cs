@@ -229,7 +229,7 @@ namespace UnityEngine
         /// <summary>Camera space looks down -z, as in the engine.</summary>
         public Matrix4x4 cameraToWorldMatrix
         {
-            get { return Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one) * Matrix4x4.Scale(new Vector3(1, 1, -1)); }
+            get { return Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1, 1, -1)); }
         }
 
         public Ray ScreenPointToRay(Vector3 position)
