@@ -205,6 +205,7 @@ public class ExampleScene
         loader.depthPlayer = depthPlayer;
         vrWrapper.leftVive = leftController;
         vrWrapper.rightVive = rightController;
+        main.enableAudio = true;
         main.mainMesh = mainMeshRenderer.gameObject;
         main.oniMaterial = oniMaterial;
         main.freeviewShader = hologram;

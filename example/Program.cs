@@ -168,6 +168,7 @@ public class Program
             if (state != before) s.Append("label ").Append(label.name).Append(state).Append('\n');
             shownLabels[label] = state;
         }
+        Changed(s, "hands", "hands " + scene.main.leftHandMesh.sharedMaterial.name);
         // VR: device view and rig pose, controller texts and icons when changed; with a headset each controller's
         // strongest pulse since the last print and vibration, and the Interactive Skin intensities while it is on.
         Changed(s, "view", string.Format(CultureInfo.InvariantCulture, "view {0} rig {1:0.00},{2:0.00},{3:0.00} turn {4},{5},{6}", UnityEngine.VR.VRSettings.showDeviceView ? "on" : "off",

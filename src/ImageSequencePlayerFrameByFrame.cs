@@ -421,10 +421,10 @@ public class ImageSequencePlayerFrameByFrame : MonoBehaviour {
 						physicalObjects[1] = objectPool[3];
 						physicalObjects[2] = objectPool[4];
 						physicalObjects[3] = objectPool[5];
-						objectMomentums[0 * 9 + 0] = 0f;
-						objectMomentums[1 * 9 + 0] = 0f;
-						objectMomentums[2 * 9 + 0] = 0f;
-						objectMomentums[3 * 9 + 0] = 0f;
+						objectMomentums[0 * 9 + 0] = objectIntensity[0] = 0f;
+						objectMomentums[1 * 9 + 0] = objectIntensity[1] = 0f;
+						objectMomentums[2 * 9 + 0] = objectIntensity[2] = 0f;
+						objectMomentums[3 * 9 + 0] = objectIntensity[3] = 0f;
 					}
 				} else {
 					if (physicalObjects[0] != objectPool[0]) {
@@ -432,10 +432,10 @@ public class ImageSequencePlayerFrameByFrame : MonoBehaviour {
 						physicalObjects[1] = objectPool[1];
 						physicalObjects[2] = null;
 						physicalObjects[3] = null;
-						objectMomentums[0 * 9 + 0] = 0f;
-						objectMomentums[1 * 9 + 0] = 0f;
-						objectMomentums[2 * 9 + 0] = 0f;
-						objectMomentums[3 * 9 + 0] = 0f;
+						objectMomentums[0 * 9 + 0] = objectIntensity[0] = 0f;
+						objectMomentums[1 * 9 + 0] = objectIntensity[1] = 0f;
+						objectMomentums[2 * 9 + 0] = objectIntensity[2] = 0f;
+						objectMomentums[3 * 9 + 0] = objectIntensity[3] = 0f;
 					}
 				}
 

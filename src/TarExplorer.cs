@@ -38,7 +38,7 @@ public class TarExplorer {
                     filePosition [count] = currentPosition + 512; //512 tar header
                     // Data is padded to whole 512-byte blocks. Example: 1000 bytes at 512 puts the
                     // next header at 512 + 2*512 = 1536.
-                    currentPosition = filePosition[count] + ((fileSize [count]-1) / 512 + 1) * 512;
+                    currentPosition = filePosition[count] + (fileSize [count] + 511) / 512 * 512;
                 }
                 count++;
 			}

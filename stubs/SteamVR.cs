@@ -9,7 +9,6 @@ namespace Valve.VR
 {
     public enum EVRButtonId
     {
-        k_EButton_System = 0,
         k_EButton_ApplicationMenu = 1,
         k_EButton_Grip = 2,
         k_EButton_Axis0 = 32,
@@ -31,8 +30,8 @@ public class SteamVR
 {
     /// <summary>Host: whether the runtime is installed; a headset is present while instance is set.</summary>
     public static bool runtimeInstalled;
-    public static SteamVR instance { get; set; }
-    public string hmd_ModelNumber { get; set; }
+    public static SteamVR instance { get; private set; }
+    public string hmd_ModelNumber { get; private set; }
 
     /// <summary>Host: a new scene's devices: with a headset MODEL the runtime and headset, no controllers or listeners.</summary>
     public static void Reset(string model)
@@ -46,7 +45,7 @@ public class SteamVR
 
 public class SteamVR_TrackedObject : MonoBehaviour
 {
-    public enum EIndex { None = -1, Hmd = 0, Device1, Device2, Device3, Device4, Device5, Device6, Device7, Device8 }
+    public enum EIndex { None = -1 }
     public EIndex index = EIndex.None;
     public bool isValid;
 }

@@ -31,7 +31,7 @@ public class AudioTests
     [Fact]
     public void PlaysTheAudioTrackInStepWithTheFrames()
     {
-        using (Running run = new Running(TestVideo.Make(60, 2f), s => s.main.enableAudio = true))
+        using (Running run = new Running(TestVideo.Make(60, 2f)))
         {
             string print = "";
             while (run.scene.main.currentFrameIndex < 60)
@@ -77,7 +77,7 @@ public class AudioTests
         Application.logMessageReceived += log;
         try
         {
-            using (Running run = new Running(data, s => s.main.enableAudio = true))
+            using (Running run = new Running(data))
             {
                 string folder = Path.Combine(Path.GetDirectoryName(data), "videos", "clip") + "/";
                 Assert.Contains("label Announcement: Could not load the file \\naudio.unity3d at \\n" + folder + ",\\naudio disabled.", run.host.Run("frames 1"));
@@ -96,7 +96,7 @@ public class AudioTests
     [Fact]
     public void ForceAudioSyncResyncsADriftBeyondThreshold()
     {
-        using (Running run = new Running(TestVideo.Make(90, 3f), s => { s.main.enableAudio = true; s.main.forceAudioSync = true; }))
+        using (Running run = new Running(TestVideo.Make(90, 3f), s => s.main.forceAudioSync = true))
         {
             run.Fast(70);
             InStep(run.host.Screen());

@@ -191,6 +191,8 @@ public class FrameSourceTests
         using (TarOutputStream t = new TarOutputStream(File.Create(tar), Encoding.ASCII))
         {
             t.PutNextEntry(TarEntry.CreateTarEntry("frames/"));
+            t.PutNextEntry(TarEntry.CreateTarEntry("frames/empty"));
+            t.CloseEntry();
             for (int i = 1; i <= 3; i++)
             {
                 byte[] b = Colour(i);
@@ -205,7 +207,7 @@ public class FrameSourceTests
         {
             TarExplorer explorer = new TarExplorer { imageTexture = new Texture2D(2, 2) };
             explorer.ExtractTarByEntry(tar, "");
-            explorer.readImage(1, ref run.scene.blurMaterial, tar, "");
+            explorer.readImage(2, ref run.scene.blurMaterial, tar, "");
             Assert.Same(explorer.imageTexture, run.scene.blurMaterial.GetTexture("_MainTex"));
             AssertPixel(explorer.imageTexture, TestVideo.FrameColour(2));
         }
@@ -243,7 +245,7 @@ public class FrameSourceTests
             run.Fast(1);
 
             Mesh mesh = run.scene.main.mainMesh.GetComponent<MeshFilter>().mesh;
-            Assert.Equal(27966, mesh.vertexCount);
+            Assert.Equal(27966, mesh.vertices.Length);
             Assert.Equal(Enumerable.Range(0, 27966), mesh.triangles);
             // Cell (row 1, column 2) starts at vertex 6 * (79 + 2): six copies of its tile-mapped corner at z 0.1 .. 3.1.
             Vector3[] cell = mesh.vertices.Skip(6 * 81).Take(6).ToArray();
@@ -252,7 +254,7 @@ public class FrameSourceTests
             Assert.Equal(Vector3.one * 500, mesh.bounds.size);
 
             mesh = old.GetComponent<MeshFilter>().mesh;
-            Assert.Equal(160 * 120, mesh.vertexCount);
+            Assert.Equal(160 * 120, mesh.vertices.Length);
             Assert.Equal(new Vector3(159, 119, 1), mesh.vertices[160 * 120 - 1]);
             Assert.Equal(new Vector2(0.5f, 0.25f), mesh.uv[0]);
             Assert.Equal(new Vector2(0.75f, 0.5f), mesh.uv[160 * 120 - 1]);
@@ -271,10 +273,10 @@ public class FrameSourceTests
             MeshFilter filter = run.scene.main.mainMesh.GetComponent<MeshFilter>();
             Assert.Same(filter.mesh, CopyComponent.AddComponent(go, filter).mesh);
             SteamVR_TrackedObject tracked = run.scene.leftController.GetComponent<SteamVR_TrackedObject>();
-            tracked.index = SteamVR_TrackedObject.EIndex.Device3;
+            tracked.index = (SteamVR_TrackedObject.EIndex)3;
             SteamVR_TrackedObject copy = CopyComponent.AddComponent(go, tracked);
             Assert.Same(go, copy.gameObject);
-            Assert.Equal(SteamVR_TrackedObject.EIndex.Device3, copy.index);
+            Assert.Equal((SteamVR_TrackedObject.EIndex)3, copy.index);
             Assert.Null(CopyComponent.AddComponent<Renderer>(go, run.scene.main.mainMesh.GetComponent<MeshRenderer>()));
         }
     }

@@ -46,7 +46,7 @@ public class HapticsTests
     {
         Running run = new Running(video, null, Hmd);
         run.host.Run("vr right connect");
-        for (int i = 0; i < 300 && run.scene.depthPlayer.currentFrame.GetRawTextureData().All(b => b == 0); i++) run.host.Run("frames 1");
+        for (int i = 0; i < 300 && run.host.Run("frames 1").Contains(" pixel 0,0,0 "); i++) { }
         return run;
     }
 
@@ -172,11 +172,13 @@ public class HapticsTests
             Assert.Equal(0, oni.GetInt("_distortionEnabled") + blur.GetInt("_distortionEnabled"));
             Assert.All(oni.GetFloatArray("_objectMomentums").Concat(blur.GetFloatArray("_objectMomentums")), v => Assert.Equal(0f, v));
         }
-        // With Leap present the four hands are the physical objects.
+        // With Leap present the four hands are the physical objects; a swap fades each slot in anew.
         using (Running run = new Running(Surface, null, Hmd))
         {
-            Assert.Contains("skin 0.033 0.033 0.033 0.033", VrTests.Run(run, "frames 1", "vr right connect", "leap on", "frames 1"));
+            Assert.Contains("skin 1.000 0.000 0.000 0.000", VrTests.Run(run, "frames 1", "vr right connect", "frames 40"));
+            Assert.Contains("skin 0.033 0.033 0.033 0.033", VrTests.Run(run, "leap on", "frames 1"));
             Assert.Equal(run.scene.depthPlayer.objectPool.Skip(2), run.scene.depthPlayer.physicalObjects);
+            Assert.Contains("skin 0.033 0.000 0.000 0.000", VrTests.Run(run, "frames 40", "leap off", "frames 1"));
         }
     }
 

@@ -116,7 +116,7 @@ public class NavigationTests
             Vector3 at = slider.position;
             Near(new[] { at.x, at.y, at.z }, Print(Frame(run, "mouse 671 110"), cursor));
             Transform made = GameObject.Find("CursorPrefab(Clone)").transform;
-            Assert.True(made.rotation == run.scene.cursor.rayCamera.transform.rotation);
+            Assert.True(made.eulerAngles == run.scene.cursor.rayCamera.transform.eulerAngles);
             Assert.True(made.localScale == new Vector3(0.5f, 0.5f, 0.5f));
             Near(new[] { at.x, at.y, at.z }, Print(Frame(run, "mouse 0 0"), cursor));
 

@@ -171,21 +171,25 @@ public class PlaybackControlTests
             MeshRenderer blur = run.scene.disabler.blurMesh.GetComponent<MeshRenderer>();
             Light light = Object.FindObjectOfType<Light>();
             run.host.Run("key F1");
-            string flat = run.host.Run("key P");
-            Assert.Contains("label Announcement: Switched to 2D Video Mode", flat);
-            Assert.Contains("label FreeviewToggle: Switch to Hologram Video", flat);
-            Assert.Same(run.scene.main.flatShader, main.sharedMaterial.shader);
-            Assert.Same(run.scene.main.flatShader, blur.sharedMaterial.shader);
-            Assert.Equal(1.05f, run.scene.oniMaterial.GetFloat("_QuadSize"));
-            Assert.Equal(LightShadows.None, light.shadows);
+            for (int trip = 0; trip < 2; trip++)
+            {
+                string flat = run.host.Run("key P");
+                Assert.Contains("label Announcement: Switched to 2D Video Mode", flat);
+                Assert.Contains("label FreeviewToggle: Switch to Hologram Video", flat);
+                Assert.Same(run.scene.main.flatShader, main.sharedMaterial.shader);
+                Assert.Same(run.scene.main.flatShader, blur.sharedMaterial.shader);
+                Assert.Equal(1.05f, run.scene.oniMaterial.GetFloat("_QuadSize"));
+                Assert.Equal(LightShadows.None, light.shadows);
 
-            string hologram = run.host.Run("key P");
-            Assert.Contains("label Announcement: Switched to Hologram Video Mode", hologram);
-            Assert.Contains("label FreeviewToggle: Switch to 2D Video", hologram);
-            Assert.Same(run.scene.oniMaterial, main.sharedMaterial);
-            Assert.Same(run.scene.oniMaterial, blur.sharedMaterial);
-            Assert.Equal(1.01694f, run.scene.oniMaterial.GetFloat("_QuadSize"));
-            Assert.Equal(LightShadows.Soft, light.shadows);
+                string hologram = run.host.Run("key P");
+                Assert.Contains("label Announcement: Switched to Hologram Video Mode", hologram);
+                Assert.Contains("label FreeviewToggle: Switch to 2D Video", hologram);
+                Assert.Same(run.scene.oniMaterial, main.sharedMaterial);
+                Assert.Same(run.scene.oniMaterial, blur.sharedMaterial);
+                Assert.Same(run.scene.main.freeviewShader, run.scene.oniMaterial.shader);
+                Assert.Equal(1.01694f, run.scene.oniMaterial.GetFloat("_QuadSize"));
+                Assert.Equal(LightShadows.Soft, light.shadows);
+            }
 
             run.host.Run("key P");
             UnityEngine.Player.Quit();
@@ -200,7 +204,7 @@ public class PlaybackControlTests
         {
             foreach (int i in new[] { 1, 2, 0 })
             {
-                run.host.Run("key H");
+                Assert.Contains("hands " + run.scene.main.handMaterials[i].name + "\n", run.host.Run("key H"));
                 Assert.Same(run.scene.main.handMaterials[i], run.scene.main.leftHandMesh.sharedMaterial);
                 Assert.Same(run.scene.main.handMaterials[i], run.scene.main.rightHandMesh.sharedMaterial);
             }

@@ -48,7 +48,7 @@ public class VrTests
     [Fact]
     public void WithoutSteamVrTheEarFollowsTheEyeAndWithoutHeadsetTheCamerasMoveForward()
     {
-        using (Running run = new Running(Data, s => SteamVR.instance = null, "Rift"))
+        using (Running run = new Running(Data, s => SteamVR.Reset(null), "Rift"))
         {
             Assert.Contains("view off rig 0.00,0.00,0.00 turn 345,0,0", run.host.Run("frames 1"));
             Assert.Equal("Eye", run.scene.disabler.earGameobject.transform.parent.name);

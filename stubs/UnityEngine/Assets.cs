@@ -14,7 +14,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public byte[] bytes { get; internal set; }
-        public string text { get { return System.Text.Encoding.UTF8.GetString(bytes); } }
     }
 
     public sealed class AudioClip : Object
@@ -138,8 +137,5 @@ namespace UnityEngine
         public static void UnloadAsset(Object assetToUnload) { }
     }
 
-    public sealed class WWW
-    {
-        public WWW(string url) { }
-    }
+    public sealed class WWW { }
 }

@@ -13,8 +13,8 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static int frameCount { get; private set; }
         public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : frameDelta; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; } = 0.02f;
+        public static float timeScale { get; } = 1f;
 
         internal static void BeginFrame(float delta)
         {
@@ -33,12 +33,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Backspace, Return, Escape, Space, Tab,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, AltGr,
-        Mouse0, Mouse1, Mouse2
+        Backspace, Return, Escape, H, P, T, F1, F4, F8, F11, F12,
+        RightControl, LeftControl, RightAlt, LeftAlt, AltGr, Mouse0, Mouse1, Mouse2
     }
 
     public static class Input
@@ -86,8 +82,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1280;
-        public static int height { get; set; } = 720;
+        public static int width { get; } = 1280;
+        public static int height { get; } = 720;
     }
 
     public static class Cursor
@@ -110,7 +106,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log, Exception }
 
     public static class Debug
     {

@@ -10,16 +10,16 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On, ShadowsOnly }
 }
 
 namespace UnityEngine
 {
     public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightShadows { None, Hard, Soft }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightShadows { None, Soft }
 
     public class Texture : Object
     {
@@ -54,8 +54,6 @@ namespace UnityEngine
             if (raw.Length < data.Length) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             Buffer.BlockCopy(raw, 0, data, 0, data.Length);
         }
-
-        public byte[] GetRawTextureData() { return (byte[])data.Clone(); }
 
         public void Apply() { }
 
@@ -159,7 +157,6 @@ namespace UnityEngine
 
         public Vector3[] vertices { get { return (Vector3[])vertexArray.Clone(); } set { vertexArray = (Vector3[])value.Clone(); } }
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int vertexCount { get { return vertexArray.Length; } }
         public Bounds bounds { get; set; }
 
         /// <summary>Indices beyond the vertices are refused with an error, as the engine does.</summary>
@@ -194,7 +191,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get { return shared; } set { shared = value; instanced = false; } }
 
-        /// <summary>The renderer's own copy of its material, made on first use as the engine does.</summary>
+        /// <summary>The renderer's own copy of its material, made when it holds a shared one (also one assigned here), as the engine does.</summary>
         public Material material
         {
             get
@@ -203,7 +200,7 @@ namespace UnityEngine
                 instanced = true;
                 return shared;
             }
-            set { shared = value; instanced = true; }
+            set { sharedMaterial = value; }
         }
 
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -222,9 +219,9 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public float stereoSeparation { get; set; } = 0.022f;
+        public float stereoSeparation { get; } = 0.022f;
 
         /// <summary>Camera space looks down -z, as in the engine.</summary>
         public Matrix4x4 cameraToWorldMatrix

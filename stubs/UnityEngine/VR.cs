@@ -6,8 +6,8 @@ namespace UnityEngine.VR
     {
         public static bool enabled { get; set; }
         public static bool showDeviceView { get; set; } = true;
-        public static int eyeTextureWidth { get; set; } = 1280;
-        public static int eyeTextureHeight { get; set; } = 1440;
+        public static int eyeTextureWidth { get; } = 1280;
+        public static int eyeTextureHeight { get; } = 1440;
     }
 
     public static class VRDevice
