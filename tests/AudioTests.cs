@@ -7,8 +7,6 @@ using Xunit;
 
 public class AudioTests
 {
-    static int Frame(string print) { return int.Parse(Regex.Match(print, @"^frame (\d+)").Groups[1].Value); }
-
     /// <summary>The audio line: time, volume; playing or stopped.</summary>
     static float[] Audio(string print, out bool playing)
     {
@@ -23,7 +21,7 @@ public class AudioTests
         bool playing;
         float time = Audio(print, out playing)[0];
         Assert.True(playing, print);
-        Assert.InRange(time - (Frame(print) - 1) / 30f, -0.15f, 0.15f);
+        Assert.InRange(time - (Running.Frame(print) - 1) / 30f, -0.15f, 0.15f);
     }
 
     static float Volume(string print) { bool playing; return Audio(print, out playing)[1]; }
@@ -38,7 +36,7 @@ public class AudioTests
             {
                 run.Fast(1);
                 print = run.host.Screen();
-                if (Frame(print) < 30) Assert.Contains("stopped", print);
+                if (Running.Frame(print) < 30) Assert.Contains("stopped", print);
                 else InStep(print);
             }
             Assert.Equal(0f, Volume(print));
@@ -48,7 +46,7 @@ public class AudioTests
             run.Fast(10);
             print = run.host.Run("click PlayPauseButton");
             InStep(print);
-            Assert.InRange(Frame(print), 8, 12);
+            Assert.InRange(Running.Frame(print), 8, 12);
 
             foreach (string direction in new[] { "1", "-1" })
             {
@@ -82,7 +80,7 @@ public class AudioTests
                 string folder = Path.Combine(Path.GetDirectoryName(data), "videos", "clip") + "/";
                 Assert.Contains("label Announcement: Could not load the file \\naudio.unity3d at \\n" + folder + ",\\naudio disabled.", run.host.Run("frames 1"));
                 run.Fast(10);
-                Assert.Equal(6, Frame(run.host.Screen()));
+                Assert.Equal(6, Running.Frame(run.host.Screen()));
                 Assert.Contains("frame 6 ", run.host.Run("slider 0.5"));
                 run.host.Run("slider 0.9");
                 run.Fast(10);

@@ -6,7 +6,6 @@ public class PlaybackControlTests
 {
     static readonly string Data = TestVideo.Make(12);
 
-    static int Frame(string print) { return int.Parse(Regex.Match(print, @"^frame (\d+)").Groups[1].Value); }
 
     [Fact]
     public void PlayPauseAxisTogglesOncePerPressAndTheButtonToo()
@@ -36,10 +35,10 @@ public class PlaybackControlTests
             run.Fast(1);
             run.host.Run("axis FastForwardRewind 1");
             int[] seen = new int[8];
-            for (int i = 0; i < seen.Length; i++) seen[i] = Frame(run.host.Run("frames 1"));
+            for (int i = 0; i < seen.Length; i++) seen[i] = Running.Frame(run.host.Run("frames 1"));
             Assert.Equal(new[] { 3, 6, 8, 11, 1, 4, 6, 9 }, seen);
             run.host.Run("axis FastForwardRewind -1");
-            for (int i = 0; i < seen.Length; i++) seen[i] = Frame(run.host.Run("frames 1"));
+            for (int i = 0; i < seen.Length; i++) seen[i] = Running.Frame(run.host.Run("frames 1"));
             Assert.Equal(new[] { 7, 6, 4, 3, 1, 1, 1, 1 }, seen);
         }
     }
@@ -54,16 +53,16 @@ public class PlaybackControlTests
             run.host.Run("axis PlayPause 0");
             run.host.Run("slider 1");
             run.host.Run("axis FastForwardRewind -1");
-            Assert.Equal(11, Frame(run.host.Run("frames 1")));
+            Assert.Equal(11, Running.Frame(run.host.Run("frames 1")));
             run.Fast(11);
-            Assert.Equal(11, Frame(run.host.Screen()));
+            Assert.Equal(11, Running.Frame(run.host.Screen()));
             run.Fast(12);
-            Assert.Equal(6, Frame(run.host.Screen()));
+            Assert.Equal(6, Running.Frame(run.host.Screen()));
             run.host.Run("axis FastForwardRewind 0");
             run.Fast(1);
             run.scene.main.skipEverySecondFrame = true;
             run.host.Run("axis FastForwardRewind -1");
-            Assert.Equal(4, Frame(run.host.Run("frames 1")));
+            Assert.Equal(4, Running.Frame(run.host.Run("frames 1")));
         }
     }
 
@@ -75,22 +74,22 @@ public class PlaybackControlTests
             run.host.Run("axis PlayPause 1");
             run.Fast(1);
             run.host.Run("axis PlayPause 0");
-            Assert.Equal(6, Frame(run.host.Run("slider 0.5")));
+            Assert.Equal(6, Running.Frame(run.host.Run("slider 0.5")));
             string print = "";
             for (int i = 0; i < 40 && !print.StartsWith("frame 6 shown 6 "); i++) print = run.host.Run("frames 5");
             Assert.StartsWith("frame 6 shown 6 ", print);
             Assert.Contains("paused slider 0.500", print);
-            Assert.Equal(1, Frame(run.host.Run("slider 0")));
+            Assert.Equal(1, Running.Frame(run.host.Run("slider 0")));
             run.host.Run("slider 1");
             run.host.Run("axis FastForwardRewind 1");
-            Assert.Equal(12, Frame(run.host.Run("frames 3")));
+            Assert.Equal(12, Running.Frame(run.host.Run("frames 3")));
             run.host.Run("axis FastForwardRewind 0");
 
             run.host.Run("click PlayPauseButton");
             run.host.Run("hold Mouse0");
             run.scene.slider.isThumbDown = true;
             run.Fast(10);
-            Assert.Equal(12, Frame(run.host.Screen()));
+            Assert.Equal(12, Running.Frame(run.host.Screen()));
             run.host.Run("release Mouse0");
             run.scene.slider.isThumbDown = false;
             Assert.StartsWith("frame 1 ", run.host.Run("frames 2"));

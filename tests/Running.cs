@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -37,6 +38,13 @@ public sealed class Running : IDisposable
     public void Dispose()
     {
         UnityEngine.Player.Quit();
+    }
+
+    /// <summary>The playhead in the last screen print of the text.</summary>
+    public static int Frame(string print)
+    {
+        MatchCollection m = Regex.Matches(print, @"frame (\d+)");
+        return int.Parse(m[m.Count - 1].Groups[1].Value);
     }
 
     /// <summary>Runs the example program on standard input, as a user does, and returns its output.</summary>

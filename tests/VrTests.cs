@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -12,12 +11,6 @@ public class VrTests
         string print = "";
         foreach (string c in commands) print += run.host.Run(c);
         return print;
-    }
-
-    static int Frame(string print)
-    {
-        MatchCollection m = Regex.Matches(print, @"frame (\d+)");
-        return int.Parse(m[m.Count - 1].Groups[1].Value);
     }
 
     [Fact]
@@ -124,14 +117,14 @@ public class VrTests
                 Assert.Matches("icon " + side + @" PlayQuad \S+ scale \S+ on", print);
                 Assert.Matches("icon " + side + @" PauseQuad \S+ scale \S+ off", print);
             }
-            int paused = Frame(print);
-            Assert.Equal(paused + 1, Frame(Run(run, "vr right release pad", "vr right pad 0.9 0", "vr right press pad", "frames 1")));
+            int paused = Running.Frame(print);
+            Assert.Equal(paused + 1, Running.Frame(Run(run, "vr right release pad", "vr right pad 0.9 0", "vr right press pad", "frames 1")));
             Assert.Contains("playing", Run(run, "vr right release pad", "vr right pad 0 -0.9", "vr right press pad", "frames 1"));
             // Played at 500 frames a second times rewindMultiplier (2.004 for 30 frames) times pad x.
-            int before = Frame(Run(run, "vr right release pad", "vr right pad 1 0"));
-            int forward = Frame(Run(run, "vr right press pad", "frames 1"));
+            int before = Running.Frame(Run(run, "vr right release pad", "vr right pad 1 0"));
+            int forward = Running.Frame(Run(run, "vr right press pad", "frames 1"));
             Assert.InRange(forward - before, 16, 17);
-            Assert.InRange(forward - Frame(Run(run, "vr right release pad", "vr right pad -1 0", "vr right press pad", "frames 1")), 15, 16);
+            Assert.InRange(forward - Running.Frame(Run(run, "vr right release pad", "vr right pad -1 0", "vr right press pad", "frames 1")), 15, 16);
 
             print = Run(run, "vr right release pad", "vr right pad 0 0.9", "vr right press pad", "frames 1");
             Assert.False(GameObject.Find("SliderAndButton"));

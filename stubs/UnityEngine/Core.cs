@@ -217,7 +217,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            Coroutine c = new Coroutine(this, routine);
+            Coroutine c = new Coroutine(routine);
             coroutines.Add(c);
             c.Step();
             return c;
@@ -241,16 +241,14 @@ namespace UnityEngine
     /// <summary>A running coroutine: resumed by the frame loop after Update, as the engine does.</summary>
     public sealed class Coroutine : YieldInstruction
     {
-        readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         int waitFrame;
         float waitUntil;
         Coroutine waitFor;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        internal Coroutine(IEnumerator routine)
         {
-            this.owner = owner;
             stack.Push(routine);
         }
 
@@ -324,7 +322,7 @@ namespace UnityEngine
             get { return parentTransform != null ? parentTransform.rotation * localRotation : localRotation; }
             set { localRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value; }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
         public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
 
