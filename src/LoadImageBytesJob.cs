@@ -158,6 +158,7 @@ public class LoadImageBytesJob : ThreadedJob {
 		// Copy length is the buffer length, not the bitmap stride times height, so the decoded
 		// image must be at least as large as the buffer.
 		Marshal.Copy(depthBmpData.Scan0, depthImageBytes, 0, depthImageBytes.Length);
+		depthBitmap.UnlockBits(depthBmpData);
 		
 		depthBmpData = null;
 		// Disposing here releases the decoded image before the color frame is decoded, keeping
@@ -184,6 +185,7 @@ public class LoadImageBytesJob : ThreadedJob {
 		colorBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
 		colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.ReadOnly, colorBitmap.PixelFormat);
 		Marshal.Copy(colorBmpData.Scan0, colorImageBytes, 0, colorImageBytes.Length);
+		colorBitmap.UnlockBits(colorBmpData);
 		
 		colorBmpData = null;
 		colorBitmap.Dispose();
@@ -264,6 +266,12 @@ public class LoadImageBytesJob : ThreadedJob {
 			// depth entry: frames 1 and 2 both use entry 0.
 			encodedBytes = new byte[depthFileSize[(imageIndex-1)/2]];
 
+			// An archive that did not open leaves no buffered stream, so no bitmap is made.
+			if (tarDepthStream == null)
+			{
+				return;
+			}
+
 			try
 			{
 				// .tar files contain 512 byte prefixes before every file, hence the seek function
@@ -309,8 +317,11 @@ public class LoadImageBytesJob : ThreadedJob {
 			try 
 			{
 				// .tar files contain 512 byte prefixes before every file, hence the seek function
-				tarColorStream.Seek(colorFilePosition[(imageIndex-1)], SeekOrigin.Begin);
-				tarColorStream.Read (encodedBytes, 0, encodedBytes.Length); 
+				if (tarColorStream != null)
+				{
+					tarColorStream.Seek(colorFilePosition[(imageIndex-1)], SeekOrigin.Begin);
+					tarColorStream.Read (encodedBytes, 0, encodedBytes.Length); 
+				}
 			}
 			catch (IOException error)
 			{
@@ -331,6 +342,10 @@ public class LoadImageBytesJob : ThreadedJob {
 				print (error);
 			}
 
+			if (tarColorStream == null)
+			{
+				return;
+			}
 			colorBufferedStream = new System.IO.MemoryStream(encodedBytes);
 			
 		}

@@ -136,10 +136,17 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 				{
 					depthBitmap = new Bitmap(argument2);
 				}
+
+				if (depthBitmap == null) 
+				{
+					print ("Unable to load " + argument2 + "!");
+					return;
+				}
 				
 				depthBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
 				depthBmpData = depthBitmap.LockBits( new Rectangle(0, 0, depthBitmap.Width, depthBitmap.Height), ImageLockMode.ReadOnly, depthBitmap.PixelFormat);
 				Marshal.Copy(depthBmpData.Scan0, depthImageBytes, 0, depthImageBytes.Length);
+				depthBitmap.UnlockBits(depthBmpData);
 				
 				depthBmpData = null;
 				depthBitmap.Dispose();
@@ -196,6 +203,7 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 				colorBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
 				colorBmpData = colorBitmap.LockBits( new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.ReadOnly, colorBitmap.PixelFormat);
 				Marshal.Copy(colorBmpData.Scan0, colorImageBytes, 0, colorImageBytes.Length);
+				colorBitmap.UnlockBits(colorBmpData);
 				
 				colorBmpData = null;
 				colorBitmap.Dispose();
@@ -301,6 +309,12 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 			
 			encodedBytes = null;
 			encodedBytes = new byte[depthFileSize[(imageIndex-1)/2]];
+
+			// An archive that did not open leaves no buffered stream, so no bitmap is made.
+			if (tarDepthStream == null)
+			{
+				return;
+			}
 			
 			try
 			{
@@ -351,12 +365,15 @@ public class LoadImageBytesJobSlow : ThreadedJob {
 			try 
 			{
 				// .tar files contain 512 byte prefixes before every file, hence the seek function
-				tarColorStream.Seek(colorFilePosition[(imageIndex-1)], SeekOrigin.Begin);
 				// Same split as depth: with decodeJPG off, only the seek is done here and the raw
 				// read is left to the caller.
-				if (decodeJPG)
+				if (tarColorStream != null)
 				{
-					tarColorStream.Read (encodedBytes, 0, encodedBytes.Length); 
+					tarColorStream.Seek(colorFilePosition[(imageIndex-1)], SeekOrigin.Begin);
+					if (decodeJPG)
+					{
+						tarColorStream.Read (encodedBytes, 0, encodedBytes.Length); 
+					}
 				}
 			}
 			catch (IOException error)

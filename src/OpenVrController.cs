@@ -1018,8 +1018,7 @@ public class OpenVrController : MonoBehaviour
                 // frame. When frame time is at or above length, exactly one pulse is sent.
                 for (float i = 0f; i < length; i += Time.deltaTime)
                 {
-                    // Without tracking, the loop advances without yielding, and no pulse is sent
-                    // for that pass.
+                    // Without tracking, no pulse is sent for that pass, but the frame still passes.
                     if (steamVRTrackedObject && steamVRTrackedObject.index != SteamVR_TrackedObject.EIndex.None && SteamVR_Controller.Input((int)steamVRTrackedObject.index).connected && SteamVR_Controller.Input((int)steamVRTrackedObject.index).hasTracking)
                     {
                         if (vibrationStrength > 0f || slapMagnitude > 0f)
@@ -1046,6 +1045,10 @@ public class OpenVrController : MonoBehaviour
                         SteamVR_Controller.Input((int)steamVRTrackedObject.index).TriggerHapticPulse((ushort)Mathf.Lerp(0f, 3999f, strength), EVRButtonId.k_EButton_Axis0);
 
                         previousVibrationStrength = vibrationStrength;
+                        yield return null;
+                    }
+                    else
+                    {
                         yield return null;
                     }
                 }

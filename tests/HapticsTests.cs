@@ -149,6 +149,11 @@ public class HapticsTests
             List<int> slap = Pulses(run, 5);
             Assert.Equal(3999, slap[0]);
             Assert.DoesNotContain(0, slap);
+            // The device drops out mid-slap while its controller stays in the scene: the frames go on.
+            VrTests.Run(run, "vr left connect", "vr right at 0 0 0.8", "frames 30", "vr right at 0 0 0.9", "frames 1");
+            SteamVR_Controller.Input(2).connected = false;
+            run.host.Run("vr right at 0 0 1");
+            Assert.True(System.Threading.Tasks.Task.Run(() => run.Fast(2)).Wait(5000), "the frame loop froze");
         }
     }
 

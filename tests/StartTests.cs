@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -73,6 +75,26 @@ public class StartTests
         File.WriteAllText(Path.Combine(video, "seek.dat"), "");
         output = Running.Process(data, "frames 2\n");
         Assert.Contains("label Announcement: None of the sub-directories at\\n", output);
+    }
+
+    [Fact]
+    public void PlaysOnWhenTheArchiveOfALaterFrameIsMissing()
+    {
+        // seek.dat lists 5002 frames over the test's four, so frames 5001 and 5002 lie in the
+        // depth and colour archives 010000, which are missing: first both, then the colour one.
+        string data = TestVideo.Make(4), video = Path.Combine(Path.GetDirectoryName(data), "videos", "clip") + "/";
+        long[][] seek = new long[4][];
+        using (FileStream f = File.OpenRead(video + "seek.dat"))
+            for (int i = 0; i < 4; i++) seek[i] = (long[])new BinaryFormatter().Deserialize(f);
+        using (FileStream f = File.Create(video + "seek.dat"))
+            for (int i = 0; i < 4; i++) new BinaryFormatter().Serialize(f, Enumerable.Range(0, i < 2 ? 5002 : 2501).Select(k => seek[i][k % seek[i].Length]).ToArray());
+        foreach (bool depthThere in new[] { false, true })
+        {
+            if (depthThere) File.Copy(video + "dep005000.tar", video + "dep010000.tar");
+            string output = Running.Process(data, "frames 1\nslider 0.9996\nframes 30\nframes 30\n");
+            int[] n = Numbers(output.Substring(output.LastIndexOf("frame ")), @"frame (\d+) shown (\d+)");
+            Assert.InRange(n[1], n[0] - 3, n[0]);
+        }
     }
 
     [Fact]
