@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using ICSharpCode.SharpZipLib.BZip2;
@@ -145,9 +144,7 @@ public class FrameSourceTests
     {
         string data = TestVideo.Make(4, 0, i => TestVideo.Solid(DepthColour(i)));
         string video = Path.Combine(Path.GetDirectoryName(data), "videos", "clip") + "/", loose = data + "/";
-        long[][] seek = new long[4][];
-        using (FileStream f = File.OpenRead(video + "seek.dat"))
-            for (int i = 0; i < 4; i++) seek[i] = (long[])new BinaryFormatter().Deserialize(f);
+        long[][] seek = TestVideo.Seek(video);
         Func<string, long, long, byte[]> stored = (tar, position, size) =>
         {
             byte[] b = new byte[size];

@@ -83,9 +83,7 @@ public class StartTests
         // seek.dat lists 5002 frames over the test's four, so frames 5001 and 5002 lie in the
         // depth and colour archives 010000, which are missing: first both, then the colour one.
         string data = TestVideo.Make(4), video = Path.Combine(Path.GetDirectoryName(data), "videos", "clip") + "/";
-        long[][] seek = new long[4][];
-        using (FileStream f = File.OpenRead(video + "seek.dat"))
-            for (int i = 0; i < 4; i++) seek[i] = (long[])new BinaryFormatter().Deserialize(f);
+        long[][] seek = TestVideo.Seek(video);
         using (FileStream f = File.Create(video + "seek.dat"))
             for (int i = 0; i < 4; i++) new BinaryFormatter().Serialize(f, Enumerable.Range(0, i < 2 ? 5002 : 2501).Select(k => seek[i][k % seek[i].Length]).ToArray());
         foreach (bool depthThere in new[] { false, true })

@@ -42,6 +42,15 @@ public static class TestVideo
         return data;
     }
 
+    /// <summary>The four arrays of a video's seek.dat (the folder with its trailing slash).</summary>
+    public static long[][] Seek(string video)
+    {
+        long[][] seek = new long[4][];
+        using (FileStream f = File.OpenRead(video + "seek.dat"))
+            for (int i = 0; i < 4; i++) seek[i] = (long[])new BinaryFormatter().Deserialize(f);
+        return seek;
+    }
+
     public static Bitmap Solid(Color c)
     {
         Bitmap b = new Bitmap(640, 480, PixelFormat.Format32bppArgb);
