@@ -69,7 +69,7 @@ public class MainAnimationController : MonoBehaviour {
 	private UILabel framerateLabel;
 	private float FPSAccum = 0; // FPS accumulated over the interval
 	private int FPSFrames = 0; // Frames drawn over the interval
-	private float FPSTimeleft = 0.5f; // Left time for current interval
+	private float FPSTimeleft = FPSUpdateInterval; // Left time for current interval
 	private Camera[] leapCameras = new Camera[2];
 
 	public Material oniMaterial;
@@ -137,7 +137,7 @@ public class MainAnimationController : MonoBehaviour {
 			framerateLabel = framerateDisplay.GetComponent<UILabel>();
 		}
 			
-		FPSTimeleft = 0.5f;
+		FPSTimeleft = FPSUpdateInterval;
 
 		imageLoader = GetComponent<ThreadedImageLoader> ();
 		playPauseScript = FindObjectOfType<UITogglePlayPause>();
@@ -586,7 +586,7 @@ public class MainAnimationController : MonoBehaviour {
 			if( FPSTimeleft <= 0.0 ) {
 				float fps = FPSAccum/FPSFrames;
 				framerateLabel.text = ((int)fps).ToString();
-				FPSTimeleft = 0.5f;
+				FPSTimeleft = FPSUpdateInterval;
 				FPSAccum = 0.0f;
 				FPSFrames = 0;
 			}

@@ -528,12 +528,12 @@ public string getTarPath(ref string loadError)
                                 continue;
                             }
                             // Check files "dep005000.tar", "rgb005000.tar"
-                            if( !File.Exists(d.FullName + "/dep" + AddZeros(5000) + ".tar") || !File.Exists(d.FullName + "/rgb" + AddZeros(5000) + ".tar") ) {
+                            if( !File.Exists(d.FullName + "/dep" + AddZeros(LoadImageBytesJob.tarDepthFileCount) + ".tar") || !File.Exists(d.FullName + "/rgb" + AddZeros(LoadImageBytesJob.tarColorFileCount) + ".tar") ) {
                                 continue;
                             }
                             return d.FullName + "/";
                         }
-                        loadError = "None of the sub-directories at\n" + videosDir.FullName + "\\\ncontained all the required files:\nseek.dat, dep" + AddZeros(5000) + ".tar,\nrgb" + AddZeros(5000) + ".tar.\nUnable to load video.";
+                        loadError = "None of the sub-directories at\n" + videosDir.FullName + "\\\ncontained all the required files:\nseek.dat, dep" + AddZeros(LoadImageBytesJob.tarDepthFileCount) + ".tar,\nrgb" + AddZeros(LoadImageBytesJob.tarColorFileCount) + ".tar.\nUnable to load video.";
                     }
                     else
                     {
