@@ -588,7 +588,7 @@ public class ImageSequencePlayerFrameByFrame : MonoBehaviour {
 				}
 				
 				affectedMaterial.SetTexture(textureIdInShader, currentFrame);
-				affectedMaterial.SetFloat(frameNumberInShader, (float)frameIndex);
+				affectedMaterial.SetFloat(frameNumberInShader, frameIndex);
 				
 				affectedMaterialRGB.SetTexture(textureIdInShader, currentFrame);
 

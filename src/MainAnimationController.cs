@@ -94,7 +94,7 @@ public class MainAnimationController : MonoBehaviour {
 	public Camera rightLeapCamera;
 	public int handColorID;
 	private void Awake() {
-		audioAttached = (bool)GetComponent("AudioSource");
+		audioAttached = GetComponent("AudioSource");
 		vrWrapper = GetComponent<VrWrapper> ();
 	}
 
@@ -206,7 +206,7 @@ public class MainAnimationController : MonoBehaviour {
 				
 				if (myLoadedAssetBundle) {
 				   AudioClip audioClip = null;
-				   if(((UnityEngine.Object)myLoadedAssetBundle.mainAsset).GetType() == typeof(AudioClip)) {
+				   if(myLoadedAssetBundle.mainAsset.GetType() == typeof(AudioClip)) {
 						try {
 							audioClip = myLoadedAssetBundle.mainAsset as AudioClip;
 						}	
@@ -310,7 +310,7 @@ public class MainAnimationController : MonoBehaviour {
         {
             mSlider = FindObjectOfType(typeof(UISlider)) as UISlider;
         }
-		mSlider.sliderValue = (float) playheadPosition / (float) totalFrames;
+		mSlider.sliderValue = (float) playheadPosition / totalFrames;
         
 	}
 	
@@ -790,7 +790,7 @@ public class MainAnimationController : MonoBehaviour {
 		}
 		if(!changingSlider) {
 			sliderLastChanged += Time.deltaTime;
-	    	mSlider.sliderValue=  (float) currentFrameIndex / (float) maxFrames;
+	    	mSlider.sliderValue=  (float) currentFrameIndex / maxFrames;
 		}
 		changingSlider = false;
 		if (threadedImageLoad) {

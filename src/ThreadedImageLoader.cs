@@ -189,7 +189,7 @@ void Start()
             if (mainAnimationController.vrWrapper)
             {
                 // Make rewinding more sensitive, 10x for small amount of frames, approx 2x for large (60k) amounts
-                mainAnimationController.vrWrapper.rewindMultiplier = Mathf.Lerp(2, 10, (float)mainAnimationController.maxFrames / 60000.0f);
+                mainAnimationController.vrWrapper.rewindMultiplier = Mathf.Lerp(2, 10, mainAnimationController.maxFrames / 60000.0f);
             }
 
             colorPlayer.currentFrame.LoadRawTextureData(colorImages[0]);

@@ -48,7 +48,7 @@ public class VrWrapper : MonoBehaviour
         // Only whether the call throws matters; its result is ignored.
         try
         {
-            bool isPresent = Valve.VR.OpenVR.IsHmdPresent();
+            Valve.VR.OpenVR.IsHmdPresent();
             isOpenVrAccessible = true;
         }
         catch
@@ -272,8 +272,8 @@ public class VrWrapper : MonoBehaviour
         float x = 0.0f;
         float y = 0.0f;
 
-        float screenAspect = (float)Screen.width / (float)Screen.height;
-        float stereoAspect = (float)VRSettings.eyeTextureWidth / (float)VRSettings.eyeTextureHeight;
+        float screenAspect = (float)Screen.width / Screen.height;
+        float stereoAspect = (float)VRSettings.eyeTextureWidth / VRSettings.eyeTextureHeight;
         if (screenAspect < stereoAspect)
         {
             width = 1.0f;
